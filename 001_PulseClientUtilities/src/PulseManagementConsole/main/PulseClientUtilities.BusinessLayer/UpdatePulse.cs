@@ -32,7 +32,7 @@ namespace PulseClientUtilities.BusinessLayer
                     Globals.p("Machine: " + Environment.MachineName);
                     Globals.p("Checking for updates...");
                     string sEntryLocation = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                    string sPath = sEntryLocation + "\\Updates\\";
+                    string sPath = sEntryLocation + "/Updates/";
 
                     if (!Directory.Exists(sPath))
                     {
@@ -126,7 +126,7 @@ namespace PulseClientUtilities.BusinessLayer
                         }
                         else
                         {
-                            Continue = logPulseUpdateToServer(false);
+                            logPulseUpdateToServer(false);
                         }
                     }
                     else
@@ -162,7 +162,7 @@ namespace PulseClientUtilities.BusinessLayer
                 if (File.Exists(sFileLocation))
                 {
                     Globals.p("Getting current PulseConsole.exe version...");
-                    FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(Globals.getPulseInstallPath() + "\\pulseconsole.exe");
+                    FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(Globals.getPulseInstallPath() + "/PulseConsole.exe");
 
                     string sCurrentFileVersion = myFileVersionInfo.FileVersion.ToString();
                     Globals.p("Current version: " + sCurrentFileVersion);
@@ -234,7 +234,7 @@ namespace PulseClientUtilities.BusinessLayer
 
             // download the file and save it
             WebClient Client = new WebClient();
-            string sPath = Globals.getPulseInstallPath() + "\\Updates\\" + sUpdateFileName;
+            string sPath = Globals.getPulseInstallPath() + "/Updates/" + sUpdateFileName;
             Globals.p("Download path: " + sPath);
             Client.DownloadFile(sFileUrl, sPath);
 
@@ -281,7 +281,7 @@ namespace PulseClientUtilities.BusinessLayer
                     {
                         Globals.p("Renaming temp files...");
                         // create the fixed file name, it will be installed once the client knows.
-                        sNewFileHash = fInfo.DirectoryName + "\\PulseConsole.exe";
+                        sNewFileHash = fInfo.DirectoryName + "/PulseConsole.exe";
 
                         if (File.Exists(sNewFileHash))
                         {
@@ -314,8 +314,8 @@ namespace PulseClientUtilities.BusinessLayer
         {
             bool bContinue = true;
             bool bBackedUp = false;
-            string sFullyQualifiedPath = Globals.getPulseInstallPath() + "\\PulseConsole.exe";
-            string sPathToBackups = Globals.getPulseInstallPath() + "\\updates\\backups\\";
+            string sFullyQualifiedPath = Globals.getPulseInstallPath() + "/PulseConsole.exe";
+            string sPathToBackups = Globals.getPulseInstallPath() + "/updates/backups/";
             string sPathToBackupFile = sPathToBackups + "backup_for_upgrade_" + sUpgradeId;
 
             try
@@ -418,7 +418,7 @@ namespace PulseClientUtilities.BusinessLayer
             try
             {
                 string sInstallPath = Globals.getPulseInstallPath();
-                FileInfo sPulsekeyFile = new FileInfo(sInstallPath + "\\pulsekey.txt");
+                FileInfo sPulsekeyFile = new FileInfo(sInstallPath + "/pulsekey.txt");
                 StreamReader reader = sPulsekeyFile.OpenText();
                 string sFileContents = reader.ReadToEnd();
                                                 

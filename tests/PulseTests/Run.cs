@@ -1,0 +1,96 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Xml.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PulseTests
+{
+    // Runs the built programs under mono, as their users start them.
+    static class Run
+    {
+        public static readonly XNamespace D = "http://schemas.microsoft.com/ado/2007/08/dataservices";
+        public static readonly XNamespace M = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
+        public static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(Run).Assembly.CodeBase).LocalPath);
+
+        public static string NewDir()
+        {
+            string sDir = Path.Combine(Path.GetTempPath(), "pulsetests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(sDir);
+            return sDir;
+        }
+
+        public static void Copy(string sToDir, params string[] files)
+        {
+            foreach (string f in files) File.Copy(Path.Combine(Bin, f), Path.Combine(sToDir, f), true);
+        }
+
+        public static int Mono(string sExe, string sArgs, string sCwd, out string sOutput, params string[] env)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + sExe + "\" " + sArgs)
+            { WorkingDirectory = sCwd, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            for (int i = 0; i < env.Length; i += 2) psi.EnvironmentVariables[env[i]] = env[i + 1];
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardInput.Close();
+                sOutput = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        public static XElement Row(params object[] props)
+        {
+            XElement row = new XElement(M + "properties");
+            for (int i = 0; i < props.Length; i += 2)
+            {
+                object v = props[i + 1];
+                string sType = v is int ? "Edm.Int32" : v is bool ? "Edm.Boolean" : null;
+                row.Add(new XElement(D + (string)props[i], sType == null ? null : new XAttribute(M + "type", sType), v is bool ? v.ToString().ToLower() : v));
+            }
+            return row;
+        }
+    }
+
+    // The Pulse server stand-in on port 12345, over a copy of the seed data with the rows a test adds.
+    sealed class Server : IDisposable
+    {
+        public readonly string DataFile;
+        readonly Process process;
+
+        public Server(string sDir, params (string set, XElement row)[] rows)
+        {
+            DataFile = Path.Combine(sDir, "data.xml");
+            XDocument seed = XDocument.Load(Path.Combine(Run.Bin, "seed.xml"));
+            foreach (var r in rows) seed.Root.Elements("set").Single(s => (string)s.Attribute("name") == r.set).Add(r.row);
+            seed.Save(DataFile);
+            process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Run.Bin, "PulseServer.exe") + "\" \"" + DataFile + "\" 12345 \"" + sDir + "\"")
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            for (int i = 0; i < 100; i++)
+            {
+                try { new WebClient().DownloadString("http://localhost:12345/PulseServers()"); return; }
+                catch (WebException) { Thread.Sleep(100); }
+            }
+            throw new Exception("The Pulse server stand-in did not start.");
+        }
+
+        // The rows of a set as the stand-in holds them, each a name → value map.
+        public System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> Rows(string sSet)
+        {
+            XDocument data = XDocument.Load(DataFile);
+            return data.Root.Elements("set").Single(s => (string)s.Attribute("name") == sSet).Elements(Run.M + "properties")
+                .Select(r => r.Elements().ToDictionary(e => e.Name.LocalName, e => e.Value)).ToList();
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) process.Kill();
+            process.WaitForExit();
+        }
+    }
+}
