@@ -23,7 +23,7 @@ namespace PulseConsole.BusinessLayer
         {
             po = inParentObject;
             string path = Assembly.GetEntryAssembly().Location;
-            pathtoserializedfile = Directory.GetParent(path) + "\\localEvent_" + po._gua.vusername + ".bin";
+            pathtoserializedfile = Directory.GetParent(path) + "/localEvent_" + po._gua.vusername + ".bin";
             localEventManager = getLocalEventManagerForThisUser();
             
         }
@@ -322,7 +322,7 @@ namespace PulseConsole.BusinessLayer
 
             return leRetVal;
         }
-        public int lookupEventTypeID(EventType eventTypeStaticID, MainLogic po)
+        public static int lookupEventTypeID(EventType eventTypeStaticID, MainLogic po)
             //This routine will connect to the server and get the EventTypeID for any Event 
             //It is very rare for this to fail - if and the only way it should happen is if there is a mismatch betwene these EventTypes
             //or if they occur in causes where a novel EventType is introduced on a client or server and the server or client later checks for those consistencies.
