@@ -35,7 +35,7 @@ namespace PulseConsole.BusinessLayer
 
             string sLogFilePath;
             string WorkingDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
-            System.IO.DirectoryInfo pFolder = new System.IO.DirectoryInfo(@WorkingDirectory + "\\Logs\\");
+            System.IO.DirectoryInfo pFolder = new System.IO.DirectoryInfo(@WorkingDirectory + "/Logs/");
 
             if (!pFolder.Exists)
             {
@@ -64,7 +64,7 @@ namespace PulseConsole.BusinessLayer
 
         static private string getLogPath(string sCurrentPath, string sExe)
         {
-            return sCurrentPath + "\\logs\\" + sExe + " " + DateTime.Now.ToLongDateString() + ", " + DateTime.Now.ToLongTimeString().Replace(":", "-") + ".txt";
+            return sCurrentPath + "/Logs/" + sExe + " " + DateTime.Now.ToLongDateString() + ", " + DateTime.Now.ToLongTimeString().Replace(":", "-") + ".txt";
         }
 
         static public bool logToPulseManagementServer(int iExitCode)

@@ -151,7 +151,7 @@ namespace PulseConsole.BusinessLayer
                 _MachineInstallationPath = getClientInstallationPath();
                 po.print("MachineInstallationPath: " + _MachineInstallationPath, 1);
                 
-                _SOSUALogsPath = _MachineInstallationPath + "\\logs";
+                _SOSUALogsPath = _MachineInstallationPath + "/logs";
                 po.print("SOSUALogsPath: " + _SOSUALogsPath, 1);
               
                 MachineLogsPath = returnPathToProgramDataLogs(_MachineInstallationPath);
@@ -624,7 +624,7 @@ namespace PulseConsole.BusinessLayer
                     //error handle at the root..
                     try
                     {
-                        if (findAndReturnFile(letter + ":\\program files\\", "sstorage.exe", out returnValue) == true)
+                        if (findAndReturnFile(letter + ":/program files/", "sstorage.exe", out returnValue) == true)
                         {
                             bSSTORAGEFOUND = true;
                             boolReturn = true;
@@ -639,7 +639,7 @@ namespace PulseConsole.BusinessLayer
 
                     try
                     {
-                        if (findAndReturnFile(letter + ":\\program files (x86)\\", "sstorage.exe", out returnValue) == true)
+                        if (findAndReturnFile(letter + ":/program files (x86)/", "sstorage.exe", out returnValue) == true)
                         {
                             bSSTORAGEFOUND = true;
                             boolReturn = true;
@@ -768,7 +768,7 @@ namespace PulseConsole.BusinessLayer
              try
              {
                 ExeConfigurationFileMap map = new ExeConfigurationFileMap();
-                map.ExeConfigFilename = installationPath + "\\\\sstorage.exe.config";
+                map.ExeConfigFilename = installationPath + "/sstorage.exe.config";
                 Configuration config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
                 ConfigurationSection section = config.GetSection("appsettings");
                 returnValue = returnValue + "Application name is: " + config.AppSettings.Settings["ApplicationName"].Value.ToString();

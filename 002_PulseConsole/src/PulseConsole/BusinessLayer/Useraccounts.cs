@@ -176,7 +176,7 @@ namespace PulseConsole.BusinessLayer
                 FileInfo fiLogFile = new FileInfo(this.pathToLogsFile);
                 FileInfo fiLogFile_fullPath = new FileInfo(this.pathToLogsFile);
 
-                String pathToZipFile = fiLogFile.DirectoryName + "\\" + fiLogFile_fullPath.Name + ".zip";
+                String pathToZipFile = fiLogFile.DirectoryName + "/" + fiLogFile_fullPath.Name + ".zip";
 
                 if (!(CreateZipFile64(pathToZipFile, this.pathToLogsFile, 1000)))
                 {
@@ -439,7 +439,7 @@ namespace PulseConsole.BusinessLayer
 
                 //Create the file
                 string location = System.Reflection.Assembly.GetEntryAssembly().Location.ToString();
-                string XMLinPath = Directory.GetParent(location).ToString() + "\\tbl_protect_" + po._gua.vusername + ".bin";
+                string XMLinPath = Directory.GetParent(location).ToString() + "/tbl_protect_" + po._gua.vusername + ".bin";
                 
                 protectTableDS.WriteXml(XMLinPath);
                 //The only reason we go to a file is so it can be deserialized at the server
@@ -465,7 +465,7 @@ namespace PulseConsole.BusinessLayer
                 try
                 {
                     FileInfo fiXMLtoZip = new FileInfo(XMLinPath);
-                    String pathToZipFile = fiXMLtoZip.DirectoryName + "\\" + fiXMLtoZip.Name + ".zip";
+                    String pathToZipFile = fiXMLtoZip.DirectoryName + "/" + fiXMLtoZip.Name + ".zip";
                     CreateZipFile64(pathToZipFile, XMLinPath, 1000);
                     if (File.Exists(pathToZipFile))
                     {

@@ -52,7 +52,7 @@ namespace PulseConsole.BusinessLayer
 
                 string sExeDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
                 String sPulseKeyFromSettings;
-                FileInfo infoPulseKeyFile = new FileInfo(sExeDir + "\\pulsekey.txt");
+                FileInfo infoPulseKeyFile = new FileInfo(sExeDir + "/pulsekey.txt");
                 StreamReader sr = infoPulseKeyFile.OpenText();
                 sPulseKeyFromSettings = sr.ReadToEnd();
 
@@ -169,7 +169,7 @@ namespace PulseConsole.BusinessLayer
 
 
                 String sVersionInFile;
-                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(getPulseInstallPath() + "\\pulseconsole.exe");
+                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(getPulseInstallPath() + "/PulseConsole.exe");
                 sVersionInFile = fvi.FileVersion.ToString();
 
                 Globals.PulseVersion = sVersionInFile;

@@ -52,7 +52,7 @@ namespace PulseConsole.BusinessLayer
             Assembly requiredAssemblyReference;
             try
             {
-                requiredAssemblyReference = Assembly.LoadFrom(pathToSOS + "\\common.dll");
+                requiredAssemblyReference = Assembly.LoadFrom(pathToSOS + "/common.dll");
                 this.sosCommonAssembly = requiredAssemblyReference;
                 if (requiredAssemblyReference == null) { throw new Exception("Returned assembly variable was null for common.dll."); }
                 this.po.print("Loaded Common.dll.", 1);
@@ -88,7 +88,7 @@ namespace PulseConsole.BusinessLayer
 
                 try
                 {
-                    object[] objargsSetDb = new object[] { pathToSOS + "\\dbconfig.mdb" }; //generic object array for args...
+                    object[] objargsSetDb = new object[] { pathToSOS + "/dbconfig.mdb" }; //generic object array for args...
                     methodInfoSetDb.Invoke(null, objargsSetDb);
 
                     this.po.print("Succesfully set the local database connection.", 1);
@@ -103,7 +103,7 @@ namespace PulseConsole.BusinessLayer
             try
             {
                 //try to load up the SOS Integration Scheduler Assembly
-                requiredAssemblyReference2 = Assembly.LoadFrom(pathToSOS + "\\Integration.Scheduler.dll");
+                requiredAssemblyReference2 = Assembly.LoadFrom(pathToSOS + "/Integration.Scheduler.dll");
                 if (requiredAssemblyReference2 == null) { throw new Exception("Object returned from loading Integration.Scheduler.dll was null."); }
                 this.sosIntegrationSchedulerAssembly = requiredAssemblyReference2;
             }
@@ -116,7 +116,7 @@ namespace PulseConsole.BusinessLayer
             try
             {
                 //Attempt to load the assembly.  Will be null if none is found.
-                requiredAssemblyReference = Assembly.LoadFrom(pathToSOS + "\\soslibrary.dll");
+                requiredAssemblyReference = Assembly.LoadFrom(pathToSOS + "/soslibrary.dll");
                 if (requiredAssemblyReference == null) { throw new Exception("Object returned from loading soslibrary.dll was null."); }
                 this.sosLibraryAssembly = requiredAssemblyReference;
             }
