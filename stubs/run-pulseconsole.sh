@@ -20,8 +20,8 @@ if [ ! -e install ]; then
   cp -r "$root"/stubs/SOSClient/bin/* "$root"/stubs/SOSClient/{users.txt,*.folders,*.files,logs} "$sos"/
   # a backup session is named after its log's creation time: each log gets the time that its name holds
   for f in "$sos"/logs/*; do touch -t "$(basename "$f" | grep -o '[0-9]\{12\}')" "$f"; done
-  cp "$root"/stubs/PulseServer/seed.xml data.xml
 fi
+[ -e data.xml ] || cp "$root"/stubs/PulseServer/seed.xml data.xml
 mono "$root"/stubs/PulseServer/bin/Debug/net48/PulseServer.exe data.xml 12345 > server.log 2>&1 &
 server=$!
 trap 'kill $server' EXIT

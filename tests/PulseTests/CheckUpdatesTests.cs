@@ -32,7 +32,8 @@ namespace PulseTests
         {
             string sDir = Run.NewDir(), sInstall = Install(sDir), sOut;
             byte[] old = File.ReadAllBytes(Path.Combine(sInstall, "PulseConsole.exe"));
-            using (Server server = new Server(sDir, ("PulseConsoleUpgrades", Upgrade(7, "1.0.0.1", "7eef1e16b472b0d1f8861df38c81acca"))))
+            Server.Seed(sDir, ("PulseConsoleUpgrades", Upgrade(7, "1.0.0.1", "7eef1e16b472b0d1f8861df38c81acca")));
+            using (Server server = new Server(sDir))
             {
                 Assert.Equal(0, Run.Mono(Path.Combine(sInstall, "PulseUtilities.exe"), "checkupdates", sInstall, out sOut));
                 Assert.Equal("the new PulseConsole.exe", File.ReadAllText(Path.Combine(sInstall, "PulseConsole.exe")));
@@ -59,7 +60,8 @@ namespace PulseTests
                 : sCase == "two latest rows" ? new[] { ("PulseConsoleUpgrades", Upgrade(1, "1.0.0.1", "")), ("PulseConsoleUpgrades", Upgrade(2, "1.0.0.2", "")) }
                 : sCase == "MD5 mismatch" ? new[] { ("PulseConsoleUpgrades", Upgrade(1, "1.0.0.1", "00000000000000000000000000000000")) }
                 : new[] { ("PulseConsoleUpgrades", Upgrade(1, "1.0.0.0", "7eef1e16b472b0d1f8861df38c81acca")) };
-            using (new Server(sDir, rows))
+            Server.Seed(sDir, rows);
+            using (new Server(sDir))
                 Assert.Equal(iExpected, Run.Mono(Path.Combine(sInstall, "PulseUtilities.exe"), "checkupdates", sInstall, out sOut));
             Assert.Equal(old, File.ReadAllBytes(Path.Combine(sInstall, "PulseConsole.exe")));
             if (sCase == "same version") Assert.Empty(Directory.GetFiles(Path.Combine(sInstall, "Updates")));

@@ -18,6 +18,14 @@ namespace PulseTests
         public static readonly XNamespace M = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
         public static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(Run).Assembly.CodeBase).LocalPath);
 
+        public static readonly string Root = Directory.GetParent(Bin).Parent.Parent.Parent.Parent.FullName;
+
+        // One pass of PulseConsole.exe by the README's start script, in the work folder sWork (laid out on its first run).
+        public static int Pass(string sWork, out string sOutput)
+        {
+            return Exec("bash", "\"" + Path.Combine(Root, "stubs/run-pulseconsole.sh") + "\" \"" + sWork + "\"", Root, out sOutput);
+        }
+
         public static string NewDir()
         {
             string sDir = Path.Combine(Path.GetTempPath(), "pulsetests", Guid.NewGuid().ToString("N"));
@@ -32,7 +40,12 @@ namespace PulseTests
 
         public static int Mono(string sExe, string sArgs, string sCwd, out string sOutput, params string[] env)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + sExe + "\" " + sArgs)
+            return Exec("mono", "\"" + sExe + "\" " + sArgs, sCwd, out sOutput, env);
+        }
+
+        public static int Exec(string sFile, string sArgs, string sCwd, out string sOutput, params string[] env)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(sFile, sArgs)
             { WorkingDirectory = sCwd, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
             for (int i = 0; i < env.Length; i += 2) psi.EnvironmentVariables[env[i]] = env[i + 1];
             using (Process p = Process.Start(psi))
@@ -63,12 +76,17 @@ namespace PulseTests
         public readonly string DataFile;
         readonly Process process;
 
-        public Server(string sDir, params (string set, XElement row)[] rows)
+        // Writes the stand-in's data file in sDir: the seed with the rows given.
+        public static void Seed(string sDir, params (string set, XElement row)[] rows)
         {
-            DataFile = Path.Combine(sDir, "data.xml");
             XDocument seed = XDocument.Load(Path.Combine(Run.Bin, "seed.xml"));
             foreach (var r in rows) seed.Root.Elements("set").Single(s => (string)s.Attribute("name") == r.set).Add(r.row);
-            seed.Save(DataFile);
+            seed.Save(Path.Combine(sDir, "data.xml"));
+        }
+
+        public Server(string sDir)
+        {
+            DataFile = Path.Combine(sDir, "data.xml");
             process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Run.Bin, "PulseServer.exe") + "\" \"" + DataFile + "\" 12345 \"" + sDir + "\"")
             { UseShellExecute = false, RedirectStandardOutput = true });
             for (int i = 0; i < 100; i++)
@@ -82,7 +100,12 @@ namespace PulseTests
         // The rows of a set as the stand-in holds them, each a name → value map.
         public System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> Rows(string sSet)
         {
-            XDocument data = XDocument.Load(DataFile);
+            return Rows(DataFile, sSet);
+        }
+
+        public static System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, string>> Rows(string sDataFile, string sSet)
+        {
+            XDocument data = XDocument.Load(sDataFile);
             return data.Root.Elements("set").Single(s => (string)s.Attribute("name") == sSet).Elements(Run.M + "properties")
                 .Select(r => r.Elements().ToDictionary(e => e.Name.LocalName, e => e.Value)).ToList();
         }

@@ -1,0 +1,43 @@
+// Test driver: runs PulseConsole's pass through MainLogic as PulseConsole.exe does, then the public calls of job C9
+// (backup set and schedule on the SOS client) or C10 (policy events) on that pass's objects, printing what they give.
+// It lies in PulseConsole's install folder, where the pass looks for pulsekey.txt beside the entry assembly.
+using System;
+using System.Collections.Specialized;
+using System.Linq;
+using PulseConsole.BusinessLayer;
+
+static class Program
+{
+    static string list(StringCollection sc)
+    {
+        return sc == null ? "" : string.Join(";", sc.Cast<string>());
+    }
+
+    static int Main(string[] args)
+    {
+        MainLogic po = new MainLogic(false);
+        int iExitCode = po.runPass();
+        string sUser = po._gua.vusername;
+        if (args[0] == "C9")
+        {
+            SOSLibaryFascade sos = po._gsosapi;
+            sos.addToBackupSet(new StringCollection { "c:/Users/" + sUser + "/notes.txt" }, new StringCollection { "c:\\inetpub", "c:/Users/" + sUser + "/Documents" }, sUser);
+            Console.WriteLine("Folders: " + list(sos.getFoldersFromBackup(sUser)) + " Files: " + list(sos.getFilesFromBackup(sUser)));
+            sos.removeAllFromBackupSetUsingLateBoundAPI_DOESNTWORK(sUser);
+            Console.WriteLine("Folders after remove: " + list(sos.getFoldersFromBackup(sUser)));
+            sos.createDailyScheduledTask(sUser, new DateTime(2026, 12, 10, 10, 30, 0));
+            Console.WriteLine("Task name: " + sos.getScheduledTaskNameFromSOSAPI(sUser));
+            Console.WriteLine("Task: " + po._gua.getScheduledTask().hcTaskText["Trigger"] + " " + po._gua.getScheduledTask().hcTaskText["StartTime"]);
+            try { sos.removeAllFromBackupSetUsingDB(sUser); }
+            catch (Exception e) { Console.WriteLine("removeAllFromBackupSetUsingDB: " + e.Message); }
+        }
+        else if (args[0] == "C10")
+        {
+            PulseEvents pe = new PulseEvents(po);
+            pe.logEvent_succesfullyAppliedBackupPolicy();
+            pe.logEvent_errorApplyingBackupPolicy("disk full");
+            pe.logEvent_warningApplyingBackupPolicy(new StringCollection { "folder missing" });
+        }
+        return iExitCode;
+    }
+}
