@@ -29,6 +29,14 @@ namespace PulseTests
             Assert.StartsWith("2026-12-03T02:00", zipped["DateStarted"]);
             Assert.StartsWith("Backup Client log file exceeded the maximum size that can be stored as text (1 KB)", zipped["SOSUALog"]);
             Assert.Equal(new byte[] { 0x50, 0x4B, 3, 4 }, Convert.FromBase64String(zipped["SOSUALogBinary"]).Take(4));
+
+            // The zip written beside the log is not taken for a new session on a later pass.
+            Assert.Equal(0, Run.Pass(f.Work, out sOut));
+            Assert.Equal(4, f.Rows("UserMachineBackupSessions").Count);
+            Assert.Equal(4, f.Rows("Events").Count);
+            var logs = f.Rows("PulseConsoleEXELogs");
+            Assert.Equal(3, logs.Count);
+            Assert.Equal("0", logs.Last()["PulseConsoleExitCode"]);
         }
 
         [Fact]

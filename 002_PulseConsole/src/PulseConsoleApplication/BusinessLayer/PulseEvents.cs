@@ -242,7 +242,7 @@ namespace PulseConsole.BusinessLayer
 
                 foreach (FileInfo FI in pFolder.GetFiles())
                 {
-                    if (FI.Name.ToLower().Contains(po._gua.vusername.ToLower()))
+                    if (FI.Name.ToLower().Contains(po._gua.vusername.ToLower()) && FI.Extension.ToLower() != ".zip")
                     {
                         Console.WriteLine("Backup Session File found: " + FI.Name);
                         ALsRetVal.Add(FI);
