@@ -65,6 +65,9 @@ namespace PulseTests
                 Assert.Equal(iExpected, Run.Mono(Path.Combine(sInstall, "PulseUtilities.exe"), "checkupdates", sInstall, out sOut));
             Assert.Equal(old, File.ReadAllBytes(Path.Combine(sInstall, "PulseConsole.exe")));
             if (sCase == "same version") Assert.Empty(Directory.GetFiles(Path.Combine(sInstall, "Updates")));
+            // only an upgrade that was tried is logged, the failed one as unsuccessful
+            Assert.Equal(sCase == "MD5 mismatch" ? new[] { "false" } : new string[0],
+                Server.Rows(Path.Combine(sDir, "data.xml"), "PulseConsoleUpgradesLogs").Select(r => r["UpgradeSuccessful"]));
         }
     }
 }

@@ -115,12 +115,15 @@ namespace PulseClientUtilities.BusinessLayer
                         if (Continue)
                         {
                             iLocalResultCode = 0;
-                            Globals.p("Logging Pulse upgrade to server...");
-                            Continue = logPulseUpdateToServer(Continue);
-                            if (!Continue)
+                            if (bUpgradeIsNeeded)
                             {
-                                Globals.p("Error logging to server.  Resuming...");
-                                Continue = true;
+                                Globals.p("Logging Pulse upgrade to server...");
+                                Continue = logPulseUpdateToServer(Continue);
+                                if (!Continue)
+                                {
+                                    Globals.p("Error logging to server.  Resuming...");
+                                    Continue = true;
+                                }
                             }
                             iLocalResultCode = 0;
                         }
