@@ -56,7 +56,8 @@ namespace PulseTests
         }
     }
 
-    // Jobs C9 and C10: PulseConsole's public calls on the objects of a pass, through tests/PulseDriver in the install folder.
+    // Jobs C9 and C10: PulseConsole's public calls on the objects of a pass, through tests/PulseDriver in the install folder;
+    // C6: what the pass leaves open.
     public class PulseConsoleCallsTests : IClassFixture<FirstPass>
     {
         readonly FirstPass f;
@@ -73,6 +74,16 @@ namespace PulseTests
             using (new Server(f.Work))
                 return Run.Mono(Path.Combine(f.Install, "PulseDriver.exe"), sJob, f.Work, out sOut,
                     "HOME", Path.Combine(f.Work, "home"), "ALLUSERSPROFILE", Path.Combine(f.Work, "ProgramData"));
+        }
+
+        [Fact]
+        public void C6_the_zip_of_a_log_over_MaxSOSUALogFileSizeInKB_is_not_held_open_after_it_is_sent()
+        {
+            string sLog = Path.Combine(f.Sos, "logs/SOSUA_bob_202612050300.log"), sOut;
+            File.WriteAllText(sLog, new string('x', 600 * 1024));
+            Assert.Equal(0, Driver("C6", out sOut));
+            Assert.True(File.Exists(sLog + ".zip"));
+            Assert.DoesNotContain(sOut.Split('\n'), l => l.Contains(" -> ") && l.TrimEnd().EndsWith(".log.zip"));
         }
 
         [Fact]

@@ -179,6 +179,7 @@ namespace PulseConsole.BusinessLayer
                     po.print("Pulse key not in settings file.  Re-checking PulseKey.", 1);
                     //key setting wasnt found so have to call server!!!
                     PulseInit.getPulseKey();
+                    tempPulseKey = Globals.PulseKey;
                 }
 
                 Globals.PulseKey = tempPulseKey;

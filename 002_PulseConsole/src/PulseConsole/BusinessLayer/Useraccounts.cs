@@ -195,6 +195,7 @@ namespace PulseConsole.BusinessLayer
                 long numBytes = new FileInfo(pathToZipFile).Length;
                 
                 compressedLog = br.ReadBytes((Int32)numBytes);
+                br.Close();
 
             }
             catch (Exception)
@@ -223,6 +224,7 @@ namespace PulseConsole.BusinessLayer
                 long numBytes = new FileInfo(pathToTblProtectZipFile).Length;
 
                 compressedTable = br.ReadBytes((Int32)numBytes);
+                br.Close();
 
             }
             catch (Exception)

@@ -154,6 +154,7 @@ namespace PulseConsole.BusinessLayer
             catch (Exception e)
             {
                 CustomError.logError(66, "Error connecting to the Pulse Management Server.  Exception details: " + e.ToString(), ErrorSeverity.HighSeverity, ErrorLogLocation.logOnServer);
+                bStatus = false;
             }
 
 
