@@ -8,8 +8,8 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 work=${1:-/tmp/pulseutilities}
 rm -rf "$work" && mkdir -p "$work/install" "$work/server" && cd "$work"
-cp "$root"/001_PulseClientUtilities/src/bin/Debug/net48/PulseUtilities.exe{,.config} install/
-cp "$root"/002_PulseConsole/src/bin/Debug/net48/PulseConsole.exe install/
+cp "$root"/src/PulseClientUtilities/bin/Debug/net48/PulseUtilities.exe{,.config} install/
+cp "$root"/src/PulseConsole/bin/Debug/net48/PulseConsole.exe install/
 cp install/PulseConsole.exe server/
 echo "pulsekey: PulseDemoKey" > install/pulsekey.txt
 read -r _ bytes md5 < <(mono install/PulseUtilities.exe hashfiles | grep '^PulseConsole.exe ')

@@ -13,7 +13,7 @@ shift || true
 mkdir -p "$work" && cd "$work"
 if [ ! -e install ]; then
   mkdir install home ProgramData
-  cp "$root"/002_PulseConsole/src/bin/Debug/net48/*.{exe,dll,config} install/
+  cp "$root"/src/PulseConsole/bin/Debug/net48/*.{exe,dll,config} install/
   echo "pulsekey: PulseDemoKey" > install/pulsekey.txt
   sos="c:/program files/SOS Online Backup"
   mkdir -p "$sos"
