@@ -232,7 +232,7 @@ namespace PulseClientUtilities.BusinessLayer
         {
             Globals.p("Downloading update...");
             bool bContinue = true;
-            string sNewFileHash = "";
+            string sNewFilePath = "";
             int iResult = -1;
 
             // download the file and save it
@@ -284,14 +284,14 @@ namespace PulseClientUtilities.BusinessLayer
                     {
                         Globals.p("Renaming temp files...");
                         // create the fixed file name, it will be installed once the client knows.
-                        sNewFileHash = fInfo.DirectoryName + "/PulseConsole.exe";
+                        sNewFilePath = fInfo.DirectoryName + "/PulseConsole.exe";
 
-                        if (File.Exists(sNewFileHash))
+                        if (File.Exists(sNewFilePath))
                         {
-                            File.Delete(sNewFileHash);
+                            File.Delete(sNewFilePath);
                         }
 
-                        fInfo.MoveTo(sNewFileHash);                        
+                        fInfo.MoveTo(sNewFilePath);                        
                     }
                 }
             }
@@ -301,7 +301,7 @@ namespace PulseClientUtilities.BusinessLayer
                 Globals.p("Patch verified...");
                 iResultCode = 0;
                 bHaveDownloadedValidUpdate = true;
-                sPathToValidUpdate = sNewFileHash;
+                sPathToValidUpdate = sNewFilePath;
             }
             else
             {
@@ -421,8 +421,8 @@ namespace PulseClientUtilities.BusinessLayer
             try
             {
                 string sInstallPath = Globals.getPulseInstallPath();
-                FileInfo sPulsekeyFile = new FileInfo(sInstallPath + "/pulsekey.txt");
-                StreamReader reader = sPulsekeyFile.OpenText();
+                FileInfo fiPulsekeyFile = new FileInfo(sInstallPath + "/pulsekey.txt");
+                StreamReader reader = fiPulsekeyFile.OpenText();
                 string sFileContents = reader.ReadToEnd();
                                                 
                 Globals.p(sInstallPath);

@@ -85,7 +85,7 @@ namespace PulseConsole.BusinessLayer
         private bool registerClientBackupDeployment(out int CBDIDInserted)
         {
             bool boolReturn = true;
-            int tempclientMachineID;
+            int tempCBDID;
             try
             {
                 //create the PulseConsole database connected data entity object
@@ -93,22 +93,22 @@ namespace PulseConsole.BusinessLayer
                 PulseDatabaseEntity3 pdox = new PulseDatabaseEntity3(svcUri);
 
                 //create the data object with the info about the backup deployment which needs to be registered
-                ClientBackupDeployment newAccount = new ClientBackupDeployment();                
-                newAccount.Name = "[" + myuseraccount.vusername + "].[" + mymachine.ClientMachineName + "]";
-                newAccount.UserAccountID = myuseraccount.idOnServer;
-                newAccount.ClientMachineID = mymachine.ClientMachineID;
-                newAccount.DateClientBackupSetRegistered = DateTime.UtcNow;
-                newAccount.BackupConfigurationPolicyID = null;
-                newAccount.ClientFileAndFolderSelection = "[FOLDERS][FILES]";
-                newAccount.ClientBackupScheduledTime = DateTime.UtcNow; 
+                ClientBackupDeployment newCBD = new ClientBackupDeployment();                
+                newCBD.Name = "[" + myuseraccount.vusername + "].[" + mymachine.ClientMachineName + "]";
+                newCBD.UserAccountID = myuseraccount.idOnServer;
+                newCBD.ClientMachineID = mymachine.ClientMachineID;
+                newCBD.DateClientBackupSetRegistered = DateTime.UtcNow;
+                newCBD.BackupConfigurationPolicyID = null;
+                newCBD.ClientFileAndFolderSelection = "[FOLDERS][FILES]";
+                newCBD.ClientBackupScheduledTime = DateTime.UtcNow; 
 
                 //do the update
-                pdox.AddToClientBackupDeployments(newAccount);
+                pdox.AddToClientBackupDeployments(newCBD);
                 pdox.SaveChanges();
 
                 //set return values
-                tempclientMachineID = newAccount.ClientBackupDeploymentID;
-                this.ClientBackupDeploymentID = tempclientMachineID;
+                tempCBDID = newCBD.ClientBackupDeploymentID;
+                this.ClientBackupDeploymentID = tempCBDID;
             }
             catch (Exception ex)
             {
@@ -117,7 +117,7 @@ namespace PulseConsole.BusinessLayer
                 throw;
             }            
             
-            CBDIDInserted = tempclientMachineID;
+            CBDIDInserted = tempCBDID;
             return boolReturn;
         }
     }

@@ -23,13 +23,13 @@ namespace PulseConsole.BusinessLayer
         {
             Console.WriteLine(s);
             Globals.sFullLog = Globals.sFullLog + s + nl;
-            logToFileAndConsole(s, "PulseConsole.exe");
+            logToFile(s, "PulseConsole.exe");
         }
 
         static private bool bLogFilePathSet = false;
         static string sPathToLogFile = "";
 
-        static private void logToFileAndConsole(string s, string sExe)
+        static private void logToFile(string s, string sExe)
         {
             //Setup the log path for this instance of PulseConsole.exe
 

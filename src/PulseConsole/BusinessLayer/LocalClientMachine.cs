@@ -612,7 +612,7 @@ namespace PulseConsole.BusinessLayer
             bool boolReturn = true;
             string returnValue = "NOTFOUND";
             bool bSSTORAGEFOUND = false;
-            string strArray = "cdefghijklmnopqrstuvwxyz";
+            string strDriveLetters = "cdefghijklmnopqrstuvwxyz";
 
             //log file!
             po.print("Searching for sstorage.exe - this may take several minutes...", 1);
@@ -620,7 +620,7 @@ namespace PulseConsole.BusinessLayer
             //find sstorage
             try
             {
-                foreach (char letter in strArray)
+                foreach (char letter in strDriveLetters)
                 {
                     //error handle at the root..
                     try

@@ -163,26 +163,26 @@ namespace PulseConsole.BusinessLayer
 
             int iCounter = 0;
 
-            DateTime MostRecentRegiteredBackupEventInTicks = new DateTime();
+            DateTime MostRecentRegisteredBackupEventTime = new DateTime();
             
             po.print("Scanning machine to update the local events queue...", 1);
 
-            string sTempGuid = "";
-            string sGuidOfMostRecentBackupProcessed = "";
+            string sTempEventKey = "";
+            string sKeyOfMostRecentBackupProcessed = "";
 
             //This next loop adds backup log events to the local queue
             try
             {
                 foreach (FileInfo FI in getLogsCollectionForThisUser())
                 {
-                    if (localEventManager.addSOSUASessionToLocalEventsCollection(FI, po._gua, po, out sTempGuid))
+                    if (localEventManager.addSOSUASessionToLocalEventsCollection(FI, po._gua, po, out sTempEventKey))
                     {//If you successfully addded an entry to the local event cache
-                        if (FI.CreationTime > MostRecentRegiteredBackupEventInTicks) //...and the file was created after the most recent guid we saw
+                        if (FI.CreationTime > MostRecentRegisteredBackupEventTime) //...and the file was created after the most recent backup we saw
                         {
-                            MostRecentRegiteredBackupEventInTicks = FI.CreationTime;
-                            if (sTempGuid != "Error") //this entry could not be added to the event log, so we don't want to use it as our most recent backup
+                            MostRecentRegisteredBackupEventTime = FI.CreationTime;
+                            if (sTempEventKey != "Error") //this entry could not be added to the event log, so we don't want to use it as our most recent backup
                             {
-                                sGuidOfMostRecentBackupProcessed = sTempGuid;//And the guid
+                                sKeyOfMostRecentBackupProcessed = sTempEventKey;//And its key
                             }
                          }
                         
@@ -192,7 +192,7 @@ namespace PulseConsole.BusinessLayer
                 }
 
                 LocalEvent leRetVal;
-                if (localEventManager.getEventWithKey(sGuidOfMostRecentBackupProcessed, po, out leRetVal))
+                if (localEventManager.getEventWithKey(sKeyOfMostRecentBackupProcessed, po, out leRetVal))
                 {
                     if (leRetVal == null)
                     {

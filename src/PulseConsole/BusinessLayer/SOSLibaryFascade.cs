@@ -275,8 +275,8 @@ namespace PulseConsole.BusinessLayer
                 throw new Exception("33: Error loading type SOSLibrary.TaskSheduler.TaskService");
             }
 
-            MethodInfo methodInfoGetTaskOnlineBackup = objectType.GetMethod("GetSOSUATaskName");
-            if (methodInfoGetTaskOnlineBackup == null)
+            MethodInfo methodInfoGetSOSUATaskName = objectType.GetMethod("GetSOSUATaskName");
+            if (methodInfoGetSOSUATaskName == null)
             {
                 CustomError.logError(34, "34: Error loading method GetTaskOnlineBackup from SOSLibrary.TaskSheduler.TaskService", ErrorSeverity.HighSeverity, ErrorLogLocation.logOnServer);
                 throw new Exception("34: Error loading method GetTaskOnlineBackup from SOSLibrary.TaskSheduler.TaskService.");
@@ -285,9 +285,9 @@ namespace PulseConsole.BusinessLayer
             String sReturnedStr = "";
             try
             {
-                //lets call the method, GetTaskOnlineBackup
+                //lets call the method, GetSOSUATaskName
                 object[] args = { sInUsername };
-                object returnObject = methodInfoGetTaskOnlineBackup.Invoke(null, args);
+                object returnObject = methodInfoGetSOSUATaskName.Invoke(null, args);
                 if (returnObject != null)
                 {
                     Globals.p( returnObject.ToString() );
@@ -547,15 +547,15 @@ namespace PulseConsole.BusinessLayer
                 throw new Exception("30: Error loading type SOSLibrary.SosClasses.ProtectListsService");
             }
 
-            MethodInfo methodInfoAddProtectFolders = objectType.GetMethod("AddToProtectLists");
-            if (methodInfoAddProtectFolders == null)
+            MethodInfo methodInfoAddToProtectLists = objectType.GetMethod("AddToProtectLists");
+            if (methodInfoAddToProtectLists == null)
             {
                 CustomError.logError(34, "34: Error loading method AddToProtectLists from SOSLibrary.SosClasses.ProtectListsService", ErrorSeverity.HighSeverity, ErrorLogLocation.logOnServer);
                 throw new Exception("31: Error loading method AddToProtectLists from SOSLibrary.SosClasses.ProtectListsService.");
             }
             try
             {   //sInUsername, InFileArray, InFolderArray
-                methodInfoAddProtectFolders.Invoke(null, new object[3] { sInUsername, sInFiles, sInFolder });
+                methodInfoAddToProtectLists.Invoke(null, new object[3] { sInUsername, sInFiles, sInFolder });
               
 
             }
