@@ -38,7 +38,7 @@ namespace PulseClientUtilities.BusinessLayer
                     {
                         Directory.CreateDirectory(sPath);
                     }
-                    Uri uriForService = new Uri(Properties.Settings.Default.PulseManagementServerSVC.ToString());
+                    Uri uriForService = new Uri(Properties.Settings.Default.PulseManagementServerSVC);
                     PulseManagementServer.PulseManagementServerEntities service = new PulseManagementServer.PulseManagementServerEntities(uriForService);
                     var q2 = from pcs in service.PulseConsoleUpgrades
                              where pcs.LatestVersion == true
@@ -208,8 +208,7 @@ namespace PulseClientUtilities.BusinessLayer
                 process = process.Replace(".EXE", "");
             }
 
-            int iFoundProcesses = 0;
-            iFoundProcesses = Process.GetProcessesByName(process).Length;
+            int iFoundProcesses = Process.GetProcessesByName(process).Length;
 
             if (iFoundProcesses == 0)
             {
@@ -390,7 +389,7 @@ namespace PulseClientUtilities.BusinessLayer
 
             try
             {
-                Uri uriForService = new Uri(Properties.Settings.Default.PulseManagementServerSVC.ToString());
+                Uri uriForService = new Uri(Properties.Settings.Default.PulseManagementServerSVC);
                 PulseManagementServer.PulseManagementServerEntities service = new PulseManagementServer.PulseManagementServerEntities(uriForService);
                 PulseManagementServer.PulseConsoleUpgradesLog newUpgradeLog = new PulseManagementServer.PulseConsoleUpgradesLog();
 
@@ -441,7 +440,7 @@ namespace PulseClientUtilities.BusinessLayer
 
                 Globals.p("Pulse Server Key: ********");
                 
-                Uri uriForService = new Uri(Properties.Settings.Default.PulseManagementServerSVC.ToString());
+                Uri uriForService = new Uri(Properties.Settings.Default.PulseManagementServerSVC);
                 PulseManagementServer.PulseManagementServerEntities service = new PulseManagementServer.PulseManagementServerEntities(uriForService);
                 var q2 = from ss in service.PulseServers
                          where ss.PulseServerKey == sKey

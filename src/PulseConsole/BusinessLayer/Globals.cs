@@ -73,16 +73,15 @@ namespace PulseConsole.BusinessLayer
 
             try
             {
-                Uri managementServerURL = new Uri(PulseConsole.Properties.Settings.Default.PulseManagementServerUrl.ToString());
+                Uri managementServerURL = new Uri(PulseConsole.Properties.Settings.Default.PulseManagementServerUrl);
                 PulseManagementServerEntities pulseManagementWebServer = new PulseManagementServerEntities(managementServerURL);
 
                 PulseConsoleEXELog pcExeLog = new PulseConsoleEXELog();
-                string sOutput = sFullLog;
-                pcExeLog.PulseLogText = sOutput;
-                pcExeLog.MachineID = PulseConsole.Properties.Settings.Default.CPUID.ToString();
+                pcExeLog.PulseLogText = sFullLog;
+                pcExeLog.MachineID = PulseConsole.Properties.Settings.Default.CPUID;
                 pcExeLog.DateCreated = DateTime.UtcNow;
                 pcExeLog.PulseServerID = getPulseServerIDFromPulseKey(); 
-                pcExeLog.PulseConsoleExitCode = (int?)iExitCode;
+                pcExeLog.PulseConsoleExitCode = iExitCode;
 
                 pulseManagementWebServer.AddToPulseConsoleEXELogs(pcExeLog);
                 pulseManagementWebServer.SaveChanges();
@@ -104,9 +103,6 @@ namespace PulseConsole.BusinessLayer
             int iRetVal = -1;
 
             bool bRetrieveServerIDFromServerSuccess = false;
-
-            int iLocalServerID = -1;
-            iLocalServerID = PulseConsole.Properties.Settings.Default.ServerID;
 
             if (bRetrieveServerIDFromServerSuccess)
             {

@@ -164,7 +164,7 @@ namespace PulseConsole.BusinessLayer
                 po.print("CentralManagementEnabled: " + bCentralManagementEnabled, 1);
                 po.print("UniqueClientIdentifier (CPU 0 ID): " + UniqueClientIdentifier, 1);
                 
-                TimeZoneCode = System.TimeZone.CurrentTimeZone.StandardName.ToString();
+                TimeZoneCode = System.TimeZone.CurrentTimeZone.StandardName;
                 po.print("TimeZoneCode: " + TimeZoneCode, 1);
 
                 //machine should now be setup
@@ -325,7 +325,7 @@ namespace PulseConsole.BusinessLayer
             }
             catch (Exception ex)
             {
-                po.print(ex.StackTrace.ToString(),1);
+                po.print(ex.StackTrace,1);
                 CustomError.logError(11, "11: Error occurred while saving a new ClientMachine object to the cloud. Exception: " + ex.ToString(), ErrorSeverity.HighSeverity, ErrorLogLocation.logLocally);
                 returnVal = false;
                 throw;              
@@ -543,8 +543,8 @@ namespace PulseConsole.BusinessLayer
         {
             //get service pack
             string sp = Environment.OSVersion.ServicePack;
-            if(sp != null && sp.ToString() != "" && sp.ToString() != " ")
-                return " " + sp.ToString();
+            if(sp != null && sp != "" && sp != " ")
+                return " " + sp;
 
             return "";
         }
@@ -602,7 +602,7 @@ namespace PulseConsole.BusinessLayer
             }
 
             po.print("Debug: strReturnCPUId(): Started.", 2);
-            return strReturn + "_" + strTemp + "_" + Environment.MachineName.ToString();
+            return strReturn + "_" + strTemp + "_" + Environment.MachineName;
         }
 
         //function to Find SOS on the machine
@@ -772,11 +772,11 @@ namespace PulseConsole.BusinessLayer
                 map.ExeConfigFilename = installationPath + "/sstorage.exe.config";
                 Configuration config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
                 ConfigurationSection section = config.GetSection("appsettings");
-                returnValue = returnValue + "Application name is: " + config.AppSettings.Settings["ApplicationName"].Value.ToString();
-                returnValue = returnValue + "Debug value is: " + config.AppSettings.Settings["Debug"].Value.ToString();
-                returnValue = returnValue + "PathToLogs value is: " + config.AppSettings.Settings["PathToLogs"].Value.ToString();
-                temp = config.AppSettings.Settings["ApplicationCaption"].Value.ToString();
-                returnName = config.AppSettings.Settings["PathToLogs"].Value.ToString();
+                returnValue = returnValue + "Application name is: " + config.AppSettings.Settings["ApplicationName"].Value;
+                returnValue = returnValue + "Debug value is: " + config.AppSettings.Settings["Debug"].Value;
+                returnValue = returnValue + "PathToLogs value is: " + config.AppSettings.Settings["PathToLogs"].Value;
+                temp = config.AppSettings.Settings["ApplicationCaption"].Value;
+                returnName = config.AppSettings.Settings["PathToLogs"].Value;
                 //replace strings from path          
                 returnName = returnName.Replace("%ApplicationCaption%", temp);
                 String tempAppData = new DirectoryInfo(Environment.GetEnvironmentVariable("ALLUSERSPROFILE")).FullName;

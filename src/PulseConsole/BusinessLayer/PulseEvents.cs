@@ -72,8 +72,7 @@ namespace PulseConsole.BusinessLayer
             anEvent.ClientBackupDeploymentID = po._gbd.ClientBackupDeploymentID;
 
             anEvent.Detail = Detail;
-            int iTempEventTypeID = lookupEventTypeID(EventTypeID, po);
-            anEvent.EventTypeId = iTempEventTypeID;
+            anEvent.EventTypeId = lookupEventTypeID(EventTypeID, po);
             anEvent.Time = DateTime.UtcNow;
             anEvent.UseraccountID = po._gua.idOnServer;
             
@@ -82,8 +81,6 @@ namespace PulseConsole.BusinessLayer
 
            
             myEntities.SaveChanges();
-
-            int iNewlyCreatedEventID = anEvent.EventID;
 
             }
             catch (Exception ex)

@@ -23,9 +23,7 @@ namespace PulseConsole.BusinessLayer
         /// <returns></returns>
         public static bool isFirstRun()
         {
-            Boolean bCanReadFromSettingsDictionary = Properties.Settings.Default.PulseEverRunOnMachine;
-
-            if (bCanReadFromSettingsDictionary == false)
+            if (Properties.Settings.Default.PulseEverRunOnMachine == false)
             {
                 Globals.p("This is the first time this verion of PulseConsole.exe has run on this machine...");
                 Properties.Settings.Default.PulseEverRunOnMachine = true;
@@ -192,8 +190,7 @@ namespace PulseConsole.BusinessLayer
         public static String getPulseInstallPath()
         {
             //.NET specific code do not port
-            string sPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
-            return sPath;
+            return System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
         }
 
         /// <summary>

@@ -174,9 +174,8 @@ namespace PulseConsole.BusinessLayer
             {
                 
                 FileInfo fiLogFile = new FileInfo(this.pathToLogsFile);
-                FileInfo fiLogFile_fullPath = new FileInfo(this.pathToLogsFile);
 
-                String pathToZipFile = fiLogFile.DirectoryName + "/" + fiLogFile_fullPath.Name + ".zip";
+                String pathToZipFile = fiLogFile.DirectoryName + "/" + fiLogFile.Name + ".zip";
 
                 if (!(CreateZipFile64(pathToZipFile, this.pathToLogsFile, 1000)))
                 {
@@ -279,9 +278,8 @@ namespace PulseConsole.BusinessLayer
             {
                 //Get the time the file was first created - this isn't necessarily the moment the backup began, but it was probably within a couple minutes
                 FileInfo fiLogFile = new FileInfo(pathToLogsFile);
-                DateTime tempCreationTime = fiLogFile.CreationTime;
                 //Return that creation time
-                TimeBackupStarted = tempCreationTime;
+                TimeBackupStarted = fiLogFile.CreationTime;
                 //Return true to indicate success
                 functionReturnValue = true;
             }
@@ -440,7 +438,7 @@ namespace PulseConsole.BusinessLayer
                 //But in that downside is quite a upside - the data doesn't get a chance to confuse or overload datatypes anywhere (i.e. we don't have to worry about dates being read processed as date objects)
 
                 //Create the file
-                string location = System.Reflection.Assembly.GetEntryAssembly().Location.ToString();
+                string location = System.Reflection.Assembly.GetEntryAssembly().Location;
                 string XMLinPath = Directory.GetParent(location).ToString() + "/tbl_protect_" + po._gua.vusername + ".bin";
                 
                 protectTableDS.WriteXml(XMLinPath);
@@ -503,9 +501,8 @@ namespace PulseConsole.BusinessLayer
             {
                 //Get the time the file was last modified - this is approximately the moment the backup finished
                 FileInfo fiLogFile = new FileInfo(pathToLogsFile);
-                DateTime tempCreationTime = fiLogFile.LastWriteTime;
                 //Return that last modified time
-                TimeBackupFinished = tempCreationTime;
+                TimeBackupFinished = fiLogFile.LastWriteTime;
                 //Return true to indicate success
                 functionReturnValue = true;
             }
