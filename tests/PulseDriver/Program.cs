@@ -1,6 +1,6 @@
-// Test driver: runs PulseConsole's pass through MainLogic as PulseConsole.exe does, then the public calls of job C9
-// (backup set and schedule on the SOS client) or C10 (policy events) on that pass's objects, printing what they give;
-// C6 lists the files that the pass still holds open (ls -l of /proc/self/fd).
+// Test driver: runs PulseConsole's pass through MainLogic as PulseConsole.exe does, then, by its argument, the public calls
+// on that pass's objects for the backup set and schedule on the SOS client (backupset) or the policy events (policyevents),
+// printing what they give, or lists the files that the pass still holds open (openfiles: ls -l of /proc/self/fd).
 // It lies in PulseConsole's install folder, where the pass looks for pulsekey.txt beside the entry assembly.
 using System;
 using System.Collections.Specialized;
@@ -19,11 +19,11 @@ static class Program
         MainLogic po = new MainLogic(false);
         int iExitCode = po.runPass();
         string sUser = po._gua.vusername;
-        if (args[0] == "C6")
+        if (args[0] == "openfiles")
         {
             System.Diagnostics.Process.Start("ls", "-l /proc/" + System.Diagnostics.Process.GetCurrentProcess().Id + "/fd").WaitForExit();
         }
-        else if (args[0] == "C9")
+        else if (args[0] == "backupset")
         {
             SOSLibaryFascade sos = po._gsosapi;
             sos.addToBackupSet(new StringCollection { "c:/Users/" + sUser + "/notes.txt" }, new StringCollection { "c:\\inetpub", "c:/Users/" + sUser + "/Documents" }, sUser);
@@ -36,7 +36,7 @@ static class Program
             try { sos.removeAllFromBackupSetUsingDB(sUser); }
             catch (Exception e) { Console.WriteLine("removeAllFromBackupSetUsingDB: " + e.Message); }
         }
-        else if (args[0] == "C10")
+        else if (args[0] == "policyevents")
         {
             PulseEvents pe = new PulseEvents(po);
             pe.logEvent_succesfullyAppliedBackupPolicy();

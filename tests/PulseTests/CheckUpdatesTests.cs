@@ -28,7 +28,7 @@ namespace PulseTests
         }
 
         [Fact]
-        public void U3_checkupdates_installs_the_upgrade_keeps_a_backup_and_logs_it()
+        public void Checkupdates_installs_the_upgrade_keeps_a_backup_and_logs_it()
         {
             string sDir = Run.NewDir(), sInstall = Install(sDir), sOut;
             byte[] old = File.ReadAllBytes(Path.Combine(sInstall, "PulseConsole.exe"));
@@ -52,7 +52,7 @@ namespace PulseTests
         [InlineData("two latest rows", 13)]
         [InlineData("MD5 mismatch", 14)]
         [InlineData("same version", 0)]
-        public void U3_checkupdates_exit_codes_leave_PulseConsole_untouched(string sCase, int iExpected)
+        public void Checkupdates_exit_codes_leave_PulseConsole_untouched(string sCase, int iExpected)
         {
             string sDir = Run.NewDir(), sInstall = Install(sDir), sOut;
             byte[] old = File.ReadAllBytes(Path.Combine(sInstall, "PulseConsole.exe"));

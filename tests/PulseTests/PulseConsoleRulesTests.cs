@@ -56,8 +56,8 @@ namespace PulseTests
         }
     }
 
-    // Jobs C9 and C10: PulseConsole's public calls on the objects of a pass, through tests/PulseDriver in the install folder;
-    // C6: what the pass leaves open.
+    // PulseConsole's public calls on the objects of a pass (backup set and schedule, policy events), and what the pass
+    // leaves open, through tests/PulseDriver in the install folder.
     public class PulseConsoleCallsTests : IClassFixture<FirstPass>
     {
         readonly FirstPass f;
@@ -69,28 +69,28 @@ namespace PulseTests
             File.Copy(Path.Combine(Run.Bin, "PulseConsole.exe.config"), Path.Combine(f.Install, "PulseDriver.exe.config"), true);
         }
 
-        int Driver(string sJob, out string sOut)
+        int Driver(string sMode, out string sOut)
         {
             using (new Server(f.Work))
-                return Run.Mono(Path.Combine(f.Install, "PulseDriver.exe"), sJob, f.Work, out sOut,
+                return Run.Mono(Path.Combine(f.Install, "PulseDriver.exe"), sMode, f.Work, out sOut,
                     "HOME", Path.Combine(f.Work, "home"), "ALLUSERSPROFILE", Path.Combine(f.Work, "ProgramData"));
         }
 
         [Fact]
-        public void C6_the_zip_of_a_log_over_MaxSOSUALogFileSizeInKB_is_not_held_open_after_it_is_sent()
+        public void The_zip_of_a_log_over_MaxSOSUALogFileSizeInKB_is_not_held_open_after_it_is_sent()
         {
             string sLog = Path.Combine(f.Sos, "logs/SOSUA_bob_202612050300.log"), sOut;
             File.WriteAllText(sLog, new string('x', 600 * 1024));
-            Assert.Equal(0, Driver("C6", out sOut));
+            Assert.Equal(0, Driver("openfiles", out sOut));
             Assert.True(File.Exists(sLog + ".zip"));
             Assert.DoesNotContain(sOut.Split('\n'), l => l.Contains(" -> ") && l.TrimEnd().EndsWith(".log.zip"));
         }
 
         [Fact]
-        public void C9_backup_set_and_daily_schedule_on_the_SOS_client()
+        public void Backup_set_and_daily_schedule_on_the_SOS_client()
         {
             string sOut;
-            Assert.Equal(0, Driver("C9", out sOut));
+            Assert.Equal(0, Driver("backupset", out sOut));
             Assert.Contains("Folders: c:\\inetpub;c:/Users/bob/Documents Files: c:/Users/bob/notes.txt", sOut);
             Assert.Contains("Folders after remove: c:/Users/bob/Documents", sOut);
             Assert.Equal(new[] { "c:/Users/bob/Documents" }, File.ReadAllLines(Path.Combine(f.Sos, "bob.folders")));
@@ -100,10 +100,10 @@ namespace PulseTests
         }
 
         [Fact]
-        public void C10_policy_events_are_logged_with_their_types()
+        public void Policy_events_are_logged_with_their_types()
         {
             string sOut;
-            Assert.Equal(0, Driver("C10", out sOut));
+            Assert.Equal(0, Driver("policyevents", out sOut));
             var events = f.Rows("Events").Where(e => e["EventTypeId"] != "101").ToList();
             Assert.Equal(new[] { "102", "103", "102" }, events.Select(e => e["EventTypeId"]));
             Assert.StartsWith("Successfully applied backup policy to BackupDeployment <2>", events[0]["Detail"]);

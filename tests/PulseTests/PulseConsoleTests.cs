@@ -49,7 +49,7 @@ namespace PulseTests
         public PulseConsoleTests(FirstPass fixture) { f = fixture; }
 
         [Fact]
-        public void C1_pulse_server_of_the_key_is_saved_to_settings()
+        public void Pulse_server_of_the_key_is_saved_to_settings()
         {
             Assert.Equal(0, f.ExitCode);
             Assert.Contains("This is the first time this verion of PulseConsole.exe has run on this machine...", f.Output);
@@ -62,7 +62,7 @@ namespace PulseTests
         }
 
         [Fact]
-        public void C2_machine_is_registered_with_its_id_and_SOS_paths()
+        public void Machine_is_registered_with_its_id_and_SOS_paths()
         {
             var machine = f.Rows("ClientMachines").Single();
             Assert.Equal(FirstPass.MachineID(), machine["UniqueClientIdentifier"]);
@@ -77,20 +77,20 @@ namespace PulseTests
         }
 
         [Fact]
-        public void C3_SOS_users_with_their_protected_folders_and_files_are_listed()
+        public void SOS_users_with_their_protected_folders_and_files_are_listed()
         {
             Assert.Contains("Username returned: alice" + Environment.NewLine + "Number of folders returned: 1" + Environment.NewLine + "Number of file returns: 1", f.Output);
             Assert.Contains("Username returned: bob", f.Output);
         }
 
         [Fact]
-        public void C4_each_SOS_user_is_registered()
+        public void Each_SOS_user_is_registered()
         {
             Assert.Equal(new[] { "alice", "bob" }, f.Rows("UserAccounts").Select(u => u["vusername"]));
         }
 
         [Fact]
-        public void C5_each_user_gets_a_backup_deployment_on_this_machine()
+        public void Each_user_gets_a_backup_deployment_on_this_machine()
         {
             var users = f.Rows("UserAccounts");
             var deployments = f.Rows("ClientBackupDeployments");
@@ -104,7 +104,7 @@ namespace PulseTests
         }
 
         [Fact]
-        public void C6_each_SOSUA_log_becomes_an_event_and_a_backup_session()
+        public void Each_SOSUA_log_becomes_an_event_and_a_backup_session()
         {
             var events = f.Rows("Events").Where(e => e["EventTypeId"] == "101").ToList();
             var sessions = f.Rows("UserMachineBackupSessions");
@@ -121,14 +121,14 @@ namespace PulseTests
         }
 
         [Fact]
-        public void C7_pulse_is_accepted_and_commands_pending_printed()
+        public void Pulse_is_accepted_and_commands_pending_printed()
         {
             Assert.Equal("1", f.Rows("Pulses").First()["ClientMachineID"]);
             Assert.Contains("Succesfully sent pulse to server and number of commands pending is: 1", f.Output);
         }
 
         [Fact]
-        public void C8_run_log_reaches_the_management_server()
+        public void Run_log_reaches_the_management_server()
         {
             var log = f.Rows("PulseConsoleEXELogs").First();
             Assert.Equal("0", log["PulseConsoleExitCode"]);

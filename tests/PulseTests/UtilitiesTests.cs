@@ -22,7 +22,7 @@ namespace PulseTests
         }
 
         [Fact]
-        public void U1_help_prints_operations_and_switches()
+        public void Help_prints_operations_and_switches()
         {
             string sOut;
             Assert.Equal(0, Run.Mono(Path.Combine(Run.Bin, "PulseUtilities.exe"), "help", Run.Bin, out sOut));
@@ -31,7 +31,7 @@ namespace PulseTests
         }
 
         [Fact]
-        public void U2_hashfiles_prints_name_bytes_and_md5_of_each_install_file()
+        public void Hashfiles_prints_name_bytes_and_md5_of_each_install_file()
         {
             string sInstall = Install(Run.NewDir());
             File.WriteAllText(Path.Combine(sInstall, "PulseConsole.exe"), "old console");
