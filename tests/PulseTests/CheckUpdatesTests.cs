@@ -52,6 +52,8 @@ namespace PulseTests
         [InlineData("two latest rows", 13)]
         [InlineData("MD5 mismatch", 14)]
         [InlineData("same version", 0)]
+        [InlineData("newer install", 0)]
+        [InlineData("download fails", 15)]
         public void Checkupdates_exit_codes_leave_PulseConsole_untouched(string sCase, int iExpected)
         {
             string sDir = Run.NewDir(), sInstall = Install(sDir), sOut;
@@ -59,14 +61,17 @@ namespace PulseTests
             var rows = sCase == "no latest row" ? new (string, System.Xml.Linq.XElement)[0]
                 : sCase == "two latest rows" ? new[] { ("PulseConsoleUpgrades", Upgrade(1, "1.0.0.1", "")), ("PulseConsoleUpgrades", Upgrade(2, "1.0.0.2", "")) }
                 : sCase == "MD5 mismatch" ? new[] { ("PulseConsoleUpgrades", Upgrade(1, "1.0.0.1", "00000000000000000000000000000000")) }
+                : sCase == "newer install" ? new[] { ("PulseConsoleUpgrades", Upgrade(1, "0.9.0.0", "7eef1e16b472b0d1f8861df38c81acca")) }
+                : sCase == "download fails" ? new[] { ("PulseConsoleUpgrades", Upgrade(1, "1.0.0.1", "")) }
                 : new[] { ("PulseConsoleUpgrades", Upgrade(1, "1.0.0.0", "7eef1e16b472b0d1f8861df38c81acca")) };
             Server.Seed(sDir, rows);
+            if (sCase == "download fails") File.Delete(Path.Combine(sDir, "PulseConsole.exe"));
             using (new Server(sDir))
                 Assert.Equal(iExpected, Run.Mono(Path.Combine(sInstall, "PulseUtilities.exe"), "checkupdates", sInstall, out sOut));
             Assert.Equal(old, File.ReadAllBytes(Path.Combine(sInstall, "PulseConsole.exe")));
-            if (sCase == "same version") Assert.Empty(Directory.GetFiles(Path.Combine(sInstall, "Updates")));
+            if (sCase == "same version" || sCase == "newer install") Assert.Empty(Directory.GetFiles(Path.Combine(sInstall, "Updates")));
             // only an upgrade that was tried is logged, the failed one as unsuccessful
-            Assert.Equal(sCase == "MD5 mismatch" ? new[] { "false" } : new string[0],
+            Assert.Equal(sCase == "MD5 mismatch" || sCase == "download fails" ? new[] { "false" } : new string[0],
                 Server.Rows(Path.Combine(sDir, "data.xml"), "PulseConsoleUpgradesLogs").Select(r => r["UpgradeSuccessful"]));
         }
     }

@@ -94,7 +94,10 @@ namespace PulseClientUtilities.BusinessLayer
                             if (!Continue)
                             {
                                 Globals.p("Error code: " + iLocalResultCode);
-                                iLocalResultCode = 14;
+                                if (iLocalResultCode != 15)
+                                {
+                                    iLocalResultCode = 14;
+                                }
                             }
                         }
 
@@ -170,7 +173,7 @@ namespace PulseClientUtilities.BusinessLayer
                     string sCurrentFileVersion = myFileVersionInfo.FileVersion.ToString();
                     Globals.p("Current version: " + sCurrentFileVersion);
                     sVersion = sCurrentFileVersion;
-                    if (sCurrentFileVersion != sVersionFromServer && bIsLatestVersion != false)
+                    if (new Version(sVersionFromServer) > new Version(sCurrentFileVersion) && bIsLatestVersion != false)
                     {
                         bContinue = true;
                         Globals.p("Server version higher than installed version...");
@@ -235,7 +238,7 @@ namespace PulseClientUtilities.BusinessLayer
             int iResult = -1;
 
             // download the file and save it
-            WebClient Client = new WebClient();
+            using WebClient Client = new WebClient();
             string sPath = Globals.getPulseInstallPath() + "/Updates/" + sUpdateFileName;
             Globals.p("Download path: " + sPath);
             Client.DownloadFile(sFileUrl, sPath);
@@ -423,6 +426,7 @@ namespace PulseClientUtilities.BusinessLayer
                 FileInfo fiPulsekeyFile = new FileInfo(sInstallPath + "/pulsekey.txt");
                 StreamReader reader = fiPulsekeyFile.OpenText();
                 string sFileContents = reader.ReadToEnd();
+                reader.Close();
                                                 
                 Globals.p(sInstallPath);
                 sFileContents = sFileContents.ToLower();
