@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 namespace PulseTests
@@ -37,6 +38,38 @@ namespace PulseTests
             var logs = f.Rows("PulseConsoleEXELogs");
             Assert.Equal(3, logs.Count);
             Assert.Equal("0", logs.Last()["PulseConsoleExitCode"]);
+        }
+
+        [Fact]
+        public void A_session_the_server_refused_is_sent_on_the_next_pass_without_a_second_event()
+        {
+            string sWork = Run.NewDir(), sData = Path.Combine(sWork, "data.xml"), sOut;
+            Server.Seed(sWork);
+            XDocument data = XDocument.Load(sData);
+            XElement sessions = data.Root.Elements("set").Single(s => (string)s.Attribute("name") == "UserMachineBackupSessions");
+            sessions.Remove();
+            data.Save(sData);
+            Assert.Equal(0, Run.Pass(sWork, out sOut));
+            Assert.Contains("Error 55", sOut);
+            Assert.Equal(3, Server.Rows(sData, "Events").Count);
+
+            data = XDocument.Load(sData);
+            data.Root.Add(sessions);
+            data.Save(sData);
+            Assert.Equal(0, Run.Pass(sWork, out sOut));
+            var events = Server.Rows(sData, "Events");
+            Assert.Equal(3, events.Count);
+            Assert.Equal(events.Select(e => e["EventID"]), Server.Rows(sData, "UserMachineBackupSessions").Select(u => u["EventID"]));
+        }
+
+        [Fact]
+        public void A_machine_whose_SOS_client_has_no_users_still_sends_its_pulse()
+        {
+            FirstPass f = new FirstPass();
+            File.WriteAllText(Path.Combine(f.Sos, "users.txt"), "");
+            string sOut;
+            Assert.Equal(0, Run.Pass(f.Work, out sOut));
+            Assert.Equal(2, f.Rows("Pulses").Count);
         }
 
         [Fact]
@@ -77,13 +110,15 @@ namespace PulseTests
         }
 
         [Fact]
-        public void The_zip_of_a_log_over_MaxSOSUALogFileSizeInKB_is_not_held_open_after_it_is_sent()
+        public void The_SOSUA_logs_and_the_zip_of_a_log_over_MaxSOSUALogFileSizeInKB_are_not_held_open_after_they_are_sent()
         {
-            string sLog = Path.Combine(f.Sos, "logs/SOSUA_bob_202612050300.log"), sOut;
+            string sLog = Path.Combine(f.Sos, "logs/SOSUA_bob_202612050300.log"), sSmallLog = Path.Combine(f.Sos, "logs/SOSUA_bob_202612060300.log"), sOut;
             File.WriteAllText(sLog, new string('x', 600 * 1024));
+            File.WriteAllText(sSmallLog, "backup ran");
+            File.SetLastWriteTime(sSmallLog, new DateTime(2026, 12, 6, 3, 0, 0));
             Assert.Equal(0, Driver("openfiles", out sOut));
             Assert.True(File.Exists(sLog + ".zip"));
-            Assert.DoesNotContain(sOut.Split('\n'), l => l.Contains(" -> ") && l.TrimEnd().EndsWith(".log.zip"));
+            Assert.DoesNotContain(sOut.Split('\n'), l => l.Contains(" -> ") && (l.TrimEnd().EndsWith(".log.zip") || l.TrimEnd().EndsWith(".log")));
         }
 
         [Fact]

@@ -196,7 +196,7 @@ namespace PulseConsole.BusinessLayer
             this.bthisMachineObjectInitialised = true;
 
             po.print("Debug: initializeThisClientMachine(): finished.", 2);
-            return false;
+            return true;
         }
         
         private bool isSOSAtPath(string tempPathToSOS)

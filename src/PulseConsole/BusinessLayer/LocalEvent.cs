@@ -23,24 +23,29 @@ namespace PulseConsole.BusinessLayer
 
         /// <summary>
         /// Adds the Events row of this event on the server (and its backup session for a backup event) and marks it saved.
-        /// Returns false when that fails, so that the event is tried again on the next run.
+        /// Returns false when that fails, so that the event is tried again on the next run; an Events row already added
+        /// (its ID is kept in the local event queue) is not added again.
         /// </summary>
         public bool logEventOnServer(MainLogic po, LocalEventManager lemo)
         {
             try
             {
-                Uri oDataServiceLocationUri = new Uri(PulseConsole.Properties.Settings.Default.DataServiceURL);
-                PulseDatabaseEntity3 ctx = new PulseDatabaseEntity3(oDataServiceLocationUri);
+                if (serverSideEventID <= 0)
+                {
+                    Uri oDataServiceLocationUri = new Uri(PulseConsole.Properties.Settings.Default.DataServiceURL);
+                    PulseDatabaseEntity3 ctx = new PulseDatabaseEntity3(oDataServiceLocationUri);
 
-                Event anEvent = new Event();
-                anEvent.ClientBackupDeploymentID = po._gbd.ClientBackupDeploymentID;
-                anEvent.UseraccountID = po._gua.idOnServer;
-                anEvent.EventTypeId = PulseEvents.lookupEventTypeID(type, po);
-                anEvent.Time = eventTime;
-                anEvent.Detail = eventDescription;
-                ctx.AddToEvents(anEvent);
-                ctx.SaveChanges();
-                serverSideEventID = anEvent.EventID;
+                    Event anEvent = new Event();
+                    anEvent.ClientBackupDeploymentID = po._gbd.ClientBackupDeploymentID;
+                    anEvent.UseraccountID = po._gua.idOnServer;
+                    anEvent.EventTypeId = PulseEvents.lookupEventTypeID(type, po);
+                    anEvent.Time = eventTime;
+                    anEvent.Detail = eventDescription;
+                    ctx.AddToEvents(anEvent);
+                    ctx.SaveChanges();
+                    serverSideEventID = anEvent.EventID;
+                    lemo.saveLocalEventManager();
+                }
 
                 if (this is LocalEvent_Backup)
                 {

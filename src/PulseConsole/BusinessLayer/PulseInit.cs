@@ -53,6 +53,7 @@ namespace PulseConsole.BusinessLayer
                 FileInfo infoPulseKeyFile = new FileInfo(sExeDir + "/pulsekey.txt");
                 StreamReader sr = infoPulseKeyFile.OpenText();
                 sPulseKeyFromSettings = sr.ReadToEnd();
+                sr.Close();
 
                 sPulseKeyFromSettings = sPulseKeyFromSettings.ToLower();
                 sPulseKeyFromSettings = sPulseKeyFromSettings.Trim();

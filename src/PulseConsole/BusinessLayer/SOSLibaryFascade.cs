@@ -73,7 +73,7 @@ namespace PulseConsole.BusinessLayer
             {
                 //Get the type to use by creating the instance.
                 Type objectType = sosCommonAssembly.GetType("SosOnlineBackup.Common.DBManager");
-                if (sosCommonAssembly == null)
+                if (objectType == null)
                 {
                     CustomError.logError(17, "17: Error occurred loading the Common.dll library", ErrorSeverity.HighSeverity, ErrorLogLocation.logOnServer);
                     throw new Exception("17: Error occurred loading the Common.dll library");
@@ -144,7 +144,7 @@ namespace PulseConsole.BusinessLayer
                 //Test the API retrieving users....
                 object objReturned = methodInfoGetUserNames.Invoke(null, null);  //Object returned will be well known but do not assume it is.
                 StringCollection sc = (StringCollection)objReturned;  //cast it
-                if ((sc != null) && (sc.Count != 0)) { this.strcolUsernames = sc; this.bUsernamesRetrieved = true;}
+                if (sc != null) { this.strcolUsernames = sc; this.bUsernamesRetrieved = true;}
                 foreach (string s in sc)
                 {
                     Globals.p("Username returned: " + s);
@@ -198,6 +198,10 @@ namespace PulseConsole.BusinessLayer
                     {
                         this.scfolders = null;
                     }
+                }
+                else
+                {
+                    this.scfolders = null;
                 }
                 
             }
@@ -425,6 +429,10 @@ namespace PulseConsole.BusinessLayer
                     {
                         this.scfiles = null;
                     }
+                }
+                else
+                {
+                    this.scfiles = null;
                 }
 
             }

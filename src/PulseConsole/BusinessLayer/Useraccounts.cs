@@ -240,8 +240,8 @@ namespace PulseConsole.BusinessLayer
             {
                 if (File.Exists(DstFile)) File.Delete(DstFile);
 
-                FileStream objFileStreamIn = new FileStream(SrcFile, System.IO.FileMode.Open, FileAccess.Read);
-                FileStream objFileStreamOut = new FileStream(DstFile, System.IO.FileMode.Create, FileAccess.Write);
+                using FileStream objFileStreamIn = new FileStream(SrcFile, System.IO.FileMode.Open, FileAccess.Read);
+                using FileStream objFileStreamOut = new FileStream(DstFile, System.IO.FileMode.Create, FileAccess.Write);
 
                 ICSharpCode.SharpZipLib.Zip.ZipOutputStream objZipStream = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(objFileStreamOut);
 
@@ -455,6 +455,7 @@ namespace PulseConsole.BusinessLayer
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
                 finally
                 {
@@ -537,6 +538,7 @@ namespace PulseConsole.BusinessLayer
                 {
                     TextReader tr = new StreamReader(pathToLogsFile);
                     sosualogstring = tr.ReadToEnd();
+                    tr.Close();
                     functionReturnValue = true;
                 }
             }
